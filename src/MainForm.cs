@@ -87,16 +87,15 @@ public sealed class MainForm : Form
         SetupTray();
 
         _stats.Tick += (_, _) => PushStats();
-        // Runs on a thread-pool thread, first after one minute and then every 20 minutes. Only a
-        // change in the server count triggers a push to the page, so an update with the same count
-        // but different servers is not sent.
+        // Runs on a thread-pool thread, first after one minute and then every 20 minutes. Any
+        // stored server list (UpdateSub sets LastUpdate each time) triggers a push to the page.
         _refresh = new System.Threading.Timer(_ =>
         {
             try
             {
-                int before = Core.State.Servers.Count;
+                var before = Core.State.LastUpdate;
                 Core.RefreshIfDue();
-                if (Core.State.Servers.Count != before) Ui(PushSnapshot);
+                if (Core.State.LastUpdate != before) Ui(PushSnapshot);
             }
             catch (Exception ex) { Log.Write("refresh: " + ex.Message); }
         }, null, TimeSpan.FromMinutes(1), TimeSpan.FromMinutes(20));

@@ -30,7 +30,7 @@ internal static class Updater
         var http = new HttpClient(new HttpClientHandler
         {
             UseProxy = useProxy,
-            AutomaticDecompression = System.Net.DecompressionMethods.All,
+            AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Deflate,
             ServerCertificateCustomValidationCallback = Pinning.Check,
         })
         {
@@ -112,14 +112,15 @@ internal static class Updater
     {
         try
         {
-            using var ec = ECDsa.Create();
-            ec.ImportFromPem(PublicKey.AsSpan());
+            var key = (Org.BouncyCastle.Crypto.AsymmetricKeyParameter)new Org.BouncyCastle.OpenSsl.PemReader(new StringReader(PublicKey)).ReadObject();
+            var ec = Org.BouncyCastle.Security.SignerUtilities.GetSigner("SHA-256withECDSA");
+            ec.Init(false, key);
             // This text must match what the publisher signed, byte for byte. The hash is
             // lowercased so that hex case does not affect the result.
             var data = System.Text.Encoding.ASCII.GetBytes("DalreLix-Windows|" + version + "|" + sha256.ToLowerInvariant());
             // A DER-encoded signature is expected. The raw r||s form would fail here.
-            return ec.VerifyData(data, Convert.FromBase64String(sigB64), HashAlgorithmName.SHA256,
-                DSASignatureFormat.Rfc3279DerSequence);
+            ec.BlockUpdate(data, 0, data.Length);
+            return ec.VerifySignature(Convert.FromBase64String(sigB64));
         }
         catch (Exception fx)
         {
@@ -161,8 +162,8 @@ internal static class Updater
                 // Content-Length can be absent, so the manifest size is used. If both are 0, no
                 // progress is reported.
                 var total = r.Content.Headers.ContentLength ?? m.Size;
-                await using var src = await r.Content.ReadAsStreamAsync();
-                await using var dst = new FileStream(file, FileMode.Create, FileAccess.Write, FileShare.None);
+                using var src = await r.Content.ReadAsStreamAsync();
+                using var dst = new FileStream(file, FileMode.Create, FileAccess.Write, FileShare.None);
                 var buf = new byte[81920];
                 long done = 0; int last = -1;
                 for (int n; (n = await src.ReadAsync(buf)) > 0;)
@@ -180,7 +181,7 @@ internal static class Updater
             }
 
             // Check the downloaded file against the signed hash before running it.
-            await using (var f = File.OpenRead(file))
+            using (var f = File.OpenRead(file))
             {
                 // ToHexString returns uppercase, so it is lowercased to match the manifest value.
                 var got = Convert.ToHexString(await SHA256.HashDataAsync(f)).ToLowerInvariant();

@@ -57,11 +57,11 @@ public sealed class VpnCore
     // Через прокси не ходим: он может вести в тот самый VPN и подменить список серверов.
     // Запасной клиент идёт через системный прокси; сертификат в обоих случаях проверяет Pinning.Check.
     private static readonly HttpClient Direct = new(new HttpClientHandler
-        { UseProxy = false, AutomaticDecompression = DecompressionMethods.All,
+        { UseProxy = false, AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate,
           ServerCertificateCustomValidationCallback = Pinning.Check })
         { Timeout = TimeSpan.FromSeconds(20) };
     private static readonly HttpClient ViaSystem = new(new HttpClientHandler
-        { AutomaticDecompression = DecompressionMethods.All,
+        { AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate,
           ServerCertificateCustomValidationCallback = Pinning.Check })
         { Timeout = TimeSpan.FromSeconds(20) };
 
@@ -452,7 +452,7 @@ public sealed class VpnCore
             var pings = new Dictionary<string, int>();
             for (int i = 0; i < list.Count; i++)
             {
-                int ms = tasks[i].IsCompletedSuccessfully ? tasks[i].Result : -1;
+                int ms = tasks[i].Status == TaskStatus.RanToCompletion ? tasks[i].Result : -1;
                 res[list[i].Guid] = ms;
                 pings[list[i].Guid] = ms;
             }

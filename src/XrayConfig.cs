@@ -127,7 +127,7 @@ static class XrayConfig
     }
 
     // разбор ссылки VLESS: uuid@host:port?параметры#имя
-    static JsonObject Outbound(string link)
+    internal static JsonObject Outbound(string link)
     {
         if (!link.StartsWith("vless://", StringComparison.OrdinalIgnoreCase)) throw new FormatException("поддерживаются только серверы VLESS");
         string s = link;
