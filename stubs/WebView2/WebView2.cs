@@ -42,7 +42,7 @@ namespace Microsoft.Web.WebView2.WinForms
             base.OnPaint(e);
             e.Graphics.Clear(BackColor);
             if (CoreWebView2 == null) return;
-            TextRenderer.DrawText(e.Graphics, CoreWebView2.Transcript(), Font, ClientRectangle, Color.Black,
+            TextRenderer.DrawText(e.Graphics, CoreWebView2.Transcript(), Font, ClientRectangle, Color.White,
                 TextFormatFlags.WordBreak | TextFormatFlags.Left | TextFormatFlags.Top);
         }
     }
