@@ -41,7 +41,7 @@ def make_pki(d):
         return
     j = lambda n: os.path.join(d, n)
     openssl("req", "-x509", "-newkey", "rsa:2048", "-nodes", "-keyout", j("ca.key"), "-out", j("ca.pem"),
-            "-days", "3650", "-subj", "/CN=DalreLix stand-in CA")
+            "-days", "3650", "-subj", "/CN=DalreLix stand-in CA " + secrets.token_hex(4))  # Mono's store files CAs by subject
     openssl("req", "-newkey", "rsa:2048", "-nodes", "-keyout", j("server.key"), "-out", j("server.csr"),
             "-subj", "/CN=api-host.example")
     with open(j("san.cnf"), "w") as f:
@@ -104,6 +104,9 @@ class Stand:
                 json.dump(cfg, f)
             self.nodes.append(subprocess.Popen(["v2ray", "-config", path], stdout=subprocess.DEVNULL,
                                                stderr=subprocess.DEVNULL))
+
+    def app_down(self):
+        return os.path.exists(os.path.join(self.dir, "app-down"))
 
     def account(self, token):
         with self.lock:
@@ -169,6 +172,9 @@ def app_handler(stand):
                 return self.reply(200, stand.manifest)
             if host == "updates.example" and path == "/app/dl/DalreLix-Setup.exe":
                 return self.reply(200, stand.setup, "application/octet-stream")
+            if host == "vpnapp.example" and stand.app_down():
+                self.close_connection = True   # a kept-alive tunnel breaks too
+                return
             if host == "vpnapp.example" and path.startswith("/app/"):
                 return self.reply(200, "<!DOCTYPE html><html><body><h1>DalreLix</h1>"
                                        "<p>Web app stand-in</p></body></html>", "text/html; charset=utf-8")
@@ -209,7 +215,7 @@ def proxy_handler(stand, App):
             host = self.path.rsplit(":", 1)[0].lower()
             if host not in HOSTS:
                 return self.send_error(403, "not a stand-in host")
-            if host == "vpnapp.example" and os.path.exists(os.path.join(stand.dir, "app-down")):
+            if host == "vpnapp.example" and stand.app_down():
                 return self.send_error(502, "web app down")
             self.send_response(200, "Connection established")
             self.end_headers()
