@@ -208,7 +208,7 @@ public sealed class JobTests
         app.WaitEvent(e => (string?)e["type"] == "toast", mark);
         using var z = ZipFile.OpenRead(zip);
         Assert.Contains(z.Entries, e => e.Name == "app.log");
-        Assert.Contains("explorer.exe /select,", ToolsLog());
+        Stand.Wait(() => ToolsLog().Contains("explorer.exe /select," + zip), 10, "explorer");
     }
 
     [Fact]
