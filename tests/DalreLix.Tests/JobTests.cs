@@ -45,6 +45,19 @@ public sealed class JobTests
     }
 
     [Fact]
+    public void ConnectFlag_ConnectsAtStart()
+    {
+        AppState signedIn;
+        using (App.Start()) signedIn = AppState.Load();
+        using var app = App.Start(s =>
+        {
+            (s.Servers, s.Selected, s.SubUrl, s.AuthToken) = (signedIn.Servers, signedIn.Selected, signedIn.SubUrl, signedIn.AuthToken);
+            (s.AutoRegDone, s.TokenFromInstall, s.InstallSecret) = (true, true, signedIn.InstallSecret);
+        }, connect: true);
+        Stand.Wait(() => app.Core.Running, what: "connected");
+    }
+
+    [Fact]
     public void Account_FirstStartSignsInAndAdoptsPageToken()
     {
         using var app = App.Start();
