@@ -107,6 +107,21 @@ public sealed class JobTests
     }
 
     [Fact]
+    public void Connect_EngineDeathGivesTheErrorStateAndRestoresTheProxy()
+    {
+        using var app = App.Start();
+        int mark = app.Mark();
+        app.Post("connect");
+        app.WaitEvent(e => (string?)e["state"] == "on", mark);
+        mark = app.Mark();
+        Process.Start("pkill", $"-f \"v2ray -config {Paths.CoreConfig}\"")!.WaitForExit();
+        var ev = app.WaitEvent(e => (string?)e["state"] == "error", mark, 15);
+        Assert.StartsWith("VPN отключился", (string)ev["error"]!);
+        Assert.False(app.Core.Running);
+        Assert.False(AppState.Load().ProxySaved);
+    }
+
+    [Fact]
     public void ServerChoice_SelectSavesAndAutoModeProbesPings()
     {
         using var app = App.Start();
