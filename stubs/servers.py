@@ -52,7 +52,7 @@ def make_pki(d):
 
 
 class Stand:
-    def __init__(self, d, port):
+    def __init__(self, d):
         self.dir = d
         self.accounts = {}      # token -> account
         self.by_secret = {}     # install secret -> token
@@ -66,7 +66,6 @@ class Stand:
                              input=signed, capture_output=True, check=True).stdout
         self.manifest = {"version": VERSION, "sha256": sha, "size": len(self.setup),
                          "sig": base64.b64encode(sig).decode()}
-        self.port = port
         self.tls_port = free_port()
         self.node_ports = [free_port(), free_port()]
         self.node_id = str(uuid.uuid4())
@@ -244,7 +243,7 @@ def main():
     a = ap.parse_args()
     os.makedirs(a.dir, exist_ok=True)
     make_pki(a.dir)
-    stand = Stand(a.dir, a.port)
+    stand = Stand(a.dir)
     App = app_handler(stand)
     http.server.ThreadingHTTPServer.daemon_threads = True
     proxy = http.server.ThreadingHTTPServer(("127.0.0.1", a.port), proxy_handler(stand, App))

@@ -28,11 +28,12 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2Environment
     {
-        public string UserDataFolder { get; private set; } = "";
-
         public static Task<CoreWebView2Environment> CreateAsync(string? browserExecutableFolder = null,
             string? userDataFolder = null)
-            => Task.FromResult(new CoreWebView2Environment { UserDataFolder = userDataFolder ?? "" });
+        {
+            if (userDataFolder != null) System.IO.Directory.CreateDirectory(userDataFolder);
+            return Task.FromResult(new CoreWebView2Environment());
+        }
     }
 
     public class CoreWebView2Settings
@@ -57,7 +58,6 @@ namespace Microsoft.Web.WebView2.Core
     {
         public bool IsSuccess { get; internal set; }
         public CoreWebView2WebErrorStatus WebErrorStatus { get; internal set; }
-        public int HttpStatusCode { get; internal set; }
     }
 
     public class CoreWebView2WebMessageReceivedEventArgs : EventArgs
@@ -131,7 +131,7 @@ namespace Microsoft.Web.WebView2.Core
             NavigationStarting?.Invoke(this, start);
             if (start.Cancel)
             {
-                Complete(id, false, CoreWebView2WebErrorStatus.OperationCanceled, 0, null, null);
+                Complete(id, false, CoreWebView2WebErrorStatus.OperationCanceled, null, null);
                 return;
             }
             Console.WriteLine("navigate: " + uri);
@@ -145,12 +145,12 @@ namespace Microsoft.Web.WebView2.Core
                     var text = await res.Content.ReadAsStringAsync();
                     Post(() => Complete(id, res.IsSuccessStatusCode, res.IsSuccessStatusCode
                         ? CoreWebView2WebErrorStatus.Unknown : CoreWebView2WebErrorStatus.ErrorHttpInvalidServerResponse,
-                        (int)res.StatusCode, uri, text));
+                        uri, text));
                 }
                 catch (Exception e)
                 {
                     Console.WriteLine("navigate failed: " + e.GetBaseException().Message);
-                    Post(() => Complete(id, false, Status(e), 0, null, null));
+                    Post(() => Complete(id, false, Status(e), null, null));
                 }
             });
         }
@@ -162,7 +162,7 @@ namespace Microsoft.Web.WebView2.Core
             var start = new CoreWebView2NavigationStartingEventArgs { Uri = uri };
             NavigationStarting?.Invoke(this, start);
             Complete(id, !start.Cancel, start.Cancel ? CoreWebView2WebErrorStatus.OperationCanceled
-                : CoreWebView2WebErrorStatus.Unknown, 200, start.Cancel ? null : uri, htmlContent);
+                : CoreWebView2WebErrorStatus.Unknown, start.Cancel ? null : uri, htmlContent);
         }
 
         public void Reload()
@@ -177,10 +177,6 @@ namespace Microsoft.Web.WebView2.Core
         public void PostFromPage(string message)
             => WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs(Source, message));
 
-        /// <summary>Asks the app to open a pop-up window, as a page's window.open does.</summary>
-        public void OpenWindow(string uri)
-            => NewWindowRequested?.Invoke(this, new CoreWebView2NewWindowRequestedEventArgs { Uri = uri });
-
         internal string Transcript()
         {
             var lines = new List<string> { "WebView2 stand-in — " + Source };
@@ -188,7 +184,7 @@ namespace Microsoft.Web.WebView2.Core
             return string.Join(Environment.NewLine, lines);
         }
 
-        private void Complete(int id, bool ok, CoreWebView2WebErrorStatus status, int code, string? uri, string? text)
+        private void Complete(int id, bool ok, CoreWebView2WebErrorStatus status, string? uri, string? text)
         {
             // A navigation replaced by a newer one ends as canceled, as in the real control.
             if (id != _navigation) { ok = false; status = CoreWebView2WebErrorStatus.OperationCanceled; }
@@ -200,7 +196,7 @@ namespace Microsoft.Web.WebView2.Core
             }
             Changed?.Invoke();
             NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs
-                { IsSuccess = ok, WebErrorStatus = status, HttpStatusCode = code });
+                { IsSuccess = ok, WebErrorStatus = status });
         }
 
         private void Post(Action a)
