@@ -90,16 +90,14 @@ public sealed class JobTests
     {
         using var app = App.Start();
         var before = ProxyValue("ProxyServer");
-        int mark = app.Mark();
-        app.Post("connect");
-        app.WaitEvent(e => (string?)e["state"] == "on", mark);
+        app.Connect();
         var server = (string)ProxyValue("ProxyServer")!;
         Assert.Equal(1, ProxyValue("ProxyEnable"));
         // The engine's HTTP port carries traffic through the VLESS server to the probe address.
         var http = new System.Net.Http.HttpClient(new System.Net.Http.HttpClientHandler
             { Proxy = new System.Net.WebProxy("http://" + server), UseProxy = true });
         Assert.Equal(204, (int)http.GetAsync("https://www.gstatic.com/generate_204").Result.StatusCode);
-        mark = app.Mark();
+        int mark = app.Mark();
         app.Post("disconnect");
         app.WaitEvent(e => (string?)e["state"] == "off", mark);
         Assert.Equal(before, ProxyValue("ProxyServer"));
@@ -110,10 +108,8 @@ public sealed class JobTests
     public void Connect_EngineDeathGivesTheErrorStateAndRestoresTheProxy()
     {
         using var app = App.Start();
+        app.Connect();
         int mark = app.Mark();
-        app.Post("connect");
-        app.WaitEvent(e => (string?)e["state"] == "on", mark);
-        mark = app.Mark();
         Process.Start("pkill", $"-f \"v2ray -config {Paths.CoreConfig}\"")!.WaitForExit();
         var ev = app.WaitEvent(e => (string?)e["state"] == "error", mark, 15);
         Assert.StartsWith("VPN отключился", (string)ev["error"]!);
@@ -141,10 +137,8 @@ public sealed class JobTests
     {
         Assert.True(Elevation.IsAdmin, "whole-computer mode needs root here");
         using var app = App.Start();
+        app.Connect();
         int mark = app.Mark();
-        app.Post("connect");
-        app.WaitEvent(e => (string?)e["state"] == "on", mark);
-        mark = app.Mark();
         app.Post("tunMode", true);
         Stand.Wait(() => app.Snapshots(mark).Any(s => (bool)s["tunActive"]! && (bool)s["running"]!), 60);
         Assert.Contains(System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces(), n => n.Name == "DalreLix");
@@ -263,10 +257,8 @@ public sealed class JobTests
     public void Stats_ArePushedEverySecondWhileConnected()
     {
         using var app = App.Start();
+        app.Connect();
         int mark = app.Mark();
-        app.Post("connect");
-        app.WaitEvent(e => (string?)e["state"] == "on", mark);
-        mark = app.Mark();
         Stand.Wait(() => app.Calls("__scSnap", mark).Count(s => s["servers"] == null && s["stats"]?["since"] != null) >= 2, 10);
     }
 

@@ -111,6 +111,14 @@ public sealed class App : IDisposable
         Stand.Ui(() => Web!.PostFromPage(msg.ToJsonString()));
     }
 
+    /// <summary>The page's connect, until the app reports the state "on".</summary>
+    public void Connect()
+    {
+        int mark = Mark();
+        Post("connect");
+        WaitEvent(e => (string?)e["state"] == "on", mark);
+    }
+
     public int Mark() => Web!.Executed.Count;
 
     /// <summary>The payloads the app passed to the page hook (window.scNative or window.__scSnap), oldest first.</summary>
