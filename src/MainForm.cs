@@ -135,6 +135,9 @@ public sealed class MainForm : Form
     /// <summary>Hand a new login to the web-app and bring the window up.</summary>
     private void OpenPendingLogin()
     {
+        // Until the page is ready StartWeb takes the pending login itself when it opens Home, so the
+        // file is left for it and only the window is brought up.
+        if (!_ready) { if (File.Exists(Paths.PendingLogin)) ShowFromTray(); return; }
         // Take is expected to consume the pending login, so a second event for the same file finds
         // nothing and returns here.
         string? dl = DeepLink.Take();

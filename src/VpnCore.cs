@@ -810,6 +810,7 @@ public sealed class VpnCore
                 // Only the last engine output line goes into the user message; the tail buffer
                 // keeps about the last 4000 characters.
                 lock (tail) last = tail.ToString().Trim().Split('\n').LastOrDefault() ?? "";
+                p.Dispose();
                 return "Движок VPN остановился: " + last.Trim();
             }
             if (PortOpen(_httpPort))
@@ -825,6 +826,7 @@ public sealed class VpnCore
             Thread.Sleep(150);
         }
         try { p.Kill(true); } catch { }
+        p.Dispose();
         DeleteConfig();
         return "Движок VPN долго запускается — попробуй ещё раз";
     }
@@ -967,6 +969,7 @@ public sealed class VpnCore
                 string last;
                 lock (tail) last = tail.ToString().Trim().Split('\n').LastOrDefault() ?? "";
                 try { File.Delete(Paths.TunConfig); } catch { }
+                p.Dispose();
                 return "Режим «Весь компьютер» не запустился: " + last.Trim();
             }
             if (TunUp())
@@ -989,6 +992,7 @@ public sealed class VpnCore
             }
         }
         try { p.Kill(true); } catch { }
+        p.Dispose();
         try { File.Delete(Paths.TunConfig); } catch { }
         return "Режим «Весь компьютер» долго запускается — попробуй ещё раз";
     }

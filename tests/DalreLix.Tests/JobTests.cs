@@ -247,10 +247,18 @@ public sealed class JobTests
     [Fact]
     public void DeepLink_WhileRunningNavigatesHomeWithTheLink()
     {
-        using var app = App.Start();
-        DeepLink.Keep("dalrelix://login?code=42");
-        Stand.Wait(() => app.Web!.Source == MainForm.Home + "&dl=" + Uri.EscapeDataString("dalrelix://login?code=42"));
-        Assert.False(File.Exists(Paths.PendingLogin));
+        using (var app = App.Start())
+        {
+            DeepLink.Keep("dalrelix://login?code=42");
+            Stand.Wait(() => app.Web!.Source == MainForm.Home + "&dl=" + Uri.EscapeDataString("dalrelix://login?code=42"));
+            Assert.False(File.Exists(Paths.PendingLogin));
+        }
+        // In the tray after autostart, before the page has ever opened: the page opens with the link.
+        using var hidden = App.Start(autostart: true);
+        DeepLink.Keep("dalrelix://login?code=43");
+        hidden.WaitPage();
+        Assert.Equal(MainForm.Home + "&dl=" + Uri.EscapeDataString("dalrelix://login?code=43"), hidden.Web!.Source);
+        Assert.True(Stand.Ui(() => hidden.Form.Visible));
     }
 
     [Fact]
