@@ -218,7 +218,7 @@ public sealed class MainForm : Form
     {
         if (on)
         {
-            Core.Select("auto");
+            Core.Select(VpnCore.AutoGuid);
             return;
         }
         // When auto mode is turned off, the server actually in use is kept if connected; otherwise
@@ -491,9 +491,9 @@ public sealed class MainForm : Form
         var fx = new ToolStripMenuItem("Оформление окна") { Visible = WindowFx.Supported };
         foreach (var (id, label) in new[]
         {
-            ("mica", "Mica — матовое стекло"),
-            ("acrylic", "Acrylic — прозрачное стекло"),
-            ("off", "Без эффекта")
+            (WindowFx.Mica, "Mica — матовое стекло"),
+            (WindowFx.Acrylic, "Acrylic — прозрачное стекло"),
+            (WindowFx.Off, "Без эффекта")
         })
         {
             var mi = new ToolStripMenuItem(label) { Tag = id };
@@ -861,8 +861,8 @@ public sealed class MainForm : Form
             var cur = Core.Running ? Core.State.Servers.FirstOrDefault(x => x.Guid == Core.ActiveGuid) : null;
             arr.Add(new JsonObject
             {
-                ["guid"] = "auto",
-                ["name"] = autoOn && cur != null ? "⚡\uFE0F Северное Сияние → " + cur.Name : "⚡\uFE0F Северное Сияние (Авто)",
+                ["guid"] = VpnCore.AutoGuid,
+                ["name"] = autoOn && cur != null ? "⚡\uFE0F Северное Сияние → " + cur.Name : VpnCore.AutoName,
                 ["selected"] = autoOn,
                 ["auto"] = true,
             });
