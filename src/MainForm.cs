@@ -795,7 +795,7 @@ public sealed class MainForm : Form
                 Core.AdoptToken(A(0));
                 break;
             case "linkTelegram":
-                BeginInvoke(new Action(LinkTelegram));
+                BeginInvoke(LinkTelegram);
                 break;
             case "autoMode":
             {
@@ -807,10 +807,10 @@ public sealed class MainForm : Form
                 SetBackdrop(A(0));
                 break;
             case "backupSave":
-                BeginInvoke(new Action(BackupSave));
+                BeginInvoke(BackupSave);
                 break;
             case "backupRestore":
-                BeginInvoke(new Action(BackupRestore));
+                BeginInvoke(BackupRestore);
                 break;
             case "reload":
                 try { _web.CoreWebView2.Navigate(Home); } catch { }
@@ -852,7 +852,7 @@ public sealed class MainForm : Form
 
     private JsonObject Snapshot()
     {
-        System.Text.Json.Nodes.JsonArray arr = new();
+        var arr = new JsonArray();
         // Auto counts as on only with more than one server; with one server, that server's own
         // selected flag applies.
         bool autoOn = Core.State.AutoSelect && Core.State.Servers.Count > 1;

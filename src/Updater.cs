@@ -27,7 +27,7 @@ internal static class Updater
     /// </summary>
     static HttpClient Make(bool useProxy)
     {
-        var http = new HttpClient(new HttpClientHandler
+        return new HttpClient(new HttpClientHandler
         {
             UseProxy = useProxy,
             AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Deflate,
@@ -36,7 +36,6 @@ internal static class Updater
         {
             Timeout = TimeSpan.FromMinutes(15)   // the installer is tens of MB on a slow line
         };
-        return http;
     }
     static readonly HttpClient Direct = Make(false);
     static readonly HttpClient ViaSystem = Make(true);

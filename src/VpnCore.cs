@@ -449,19 +449,14 @@ public sealed class VpnCore
                 tasks[i] = ok[i] ? Measure(ports[i]) : Task.FromResult(-1);
             // Tasks still running after 9 s are scored -1 below rather than awaited.
             Task.WaitAll(tasks, 9000);
-            var pings = new Dictionary<string, int>();
             for (int i = 0; i < list.Count; i++)
-            {
-                int ms = tasks[i].Status == TaskStatus.RanToCompletion ? tasks[i].Result : -1;
-                res[list[i].Guid] = ms;
-                pings[list[i].Guid] = ms;
-            }
+                res[list[i].Guid] = tasks[i].Status == TaskStatus.RanToCompletion ? tasks[i].Result : -1;
             // The shared ping table is replaced as a whole so the UI never sees a mix of two probe
             // rounds.
             lock (_pings)
             {
                 _pings.Clear();
-                foreach (var kv in pings) _pings[kv.Key] = kv.Value;
+                foreach (var kv in res) _pings[kv.Key] = kv.Value;
             }
         }
         catch (Exception e)
