@@ -121,9 +121,9 @@ internal static class Updater
             ec.BlockUpdate(data, 0, data.Length);
             return ec.VerifySignature(Convert.FromBase64String(sigB64));
         }
-        catch (Exception fx)
+        catch (Exception ex)
         {
-            Log.Write("update verify: " + fx.Message);
+            Log.Write("update verify: " + ex.Message);
             return false;
         }
     }
@@ -200,9 +200,9 @@ internal static class Updater
             // Null tells the caller the installer started.
             return null;
         }
-        catch (Exception fx)
+        catch (Exception ex)
         {
-            Log.Write("update: " + fx);
+            Log.Write("update: " + ex);
             return "Не удалось скачать обновление — проверь интернет и попробуй ещё раз";
         }
         finally { Interlocked.Exchange(ref _busy, 0); }

@@ -91,9 +91,9 @@ internal static class WindowFx
                 _ = DwmSetWindowAttribute(hwnd, DWMWA_CAPTION_COLOR, ref tint, 4);
             }
         }
-        catch (Exception fx)
+        catch (Exception ex)
         {
-            Log.Write("backdrop: " + fx.Message);
+            Log.Write("backdrop: " + ex.Message);
             on = false;
         }
         return on;
